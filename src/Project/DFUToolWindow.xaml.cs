@@ -1,10 +1,7 @@
 namespace Gardavex.Project
 {
     using Gardavex.Console;
-    using Gardavex.Peripheral;
     using Gardavex.Project._Controller;
-    using Gardavex.Project._Other;
-    using Gardavex.Project.Helper;
     using Gardavex.Project.MpTool;
     using Gardavex.Project.MpTool.ExtendMp;
     using System;

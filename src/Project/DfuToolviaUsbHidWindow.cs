@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using Gardavex.Library;
 using Gardavex.Project.MpTool;
 using Gardavex.Project.MpTool.ExtendMp;
+using Gardavex.Project._Controller;
 
 namespace Gardavex.Project
 {
@@ -97,7 +98,7 @@ namespace Gardavex.Project
         /// Returns false after a load error and queues Close at Send priority, so the window closes
         /// as soon as the dispatcher runs.
         /// </summary>
-        public bool WindowEntranceInitialize(Console.ConsoleArgument cmd_args, System.Xml.XmlNode entrance_description_node)
+        public bool WindowEntranceInitialize(Gardavex.Console.ConsoleArgument cmd_args, System.Xml.XmlNode entrance_description_node)
         {
             try
             {

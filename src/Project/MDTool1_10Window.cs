@@ -2,20 +2,14 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 
-using Gardavex.Project.MpTool.Controller;
 using Gardavex.Console;
 using Gardavex.Library;
-using Gardavex.Library.App;
 
 using System.Xml;
 using System.Windows.Threading;
-using Gardavex.Library.ChimeraExtend;
 using System.Windows.Media.Animation;
 using Gardavex.Project.MpTool;
-using Gardavex.Library.Util;
 using Gardavex.Project.MpTool.ExtendMp;
-using GardavexControllerFWAPILib;
-using Veltazo.Project._Controller.FwUtility;
 using Gardavex.Project._Controller;
 using System.ComponentModel;
 using System.Threading;

@@ -9,30 +9,19 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Threading;
-using Gardavex.Tool.CmdTool;
 using System.ComponentModel;
-using Gardavex.Library.EventDrivenObject;
 using System.Xml;
 using Microsoft.Win32;
-using Gardavex.Tool.TelnetTool;
-using Gardavex.Sdk.Port.Bt;
 using Gardavex.Library;
 using System.IO;
 using Gardavex.Library.WpfConverter;
-using Gardavex.Library.Union;
-using Gardavex.Project.ResourceTool;
 using System.Timers;
 using System.Runtime.CompilerServices;
 using Gardavex.Project.Console;
 using Gardavex.Project.MpTool;
 using Gardavex.Project.MpTool.UiSource;
 using Gardavex.Console;
-using Gardavex.BtServea.Tool;
-using Gardavex.Library.Log;
-using Gardavex.Project.Log;
-using Gardavex.Library.WpfViewModel;
-using Gardavex.Library.Car;
-using Gardavex.Port_MultiDevice.Tool;
+using Gardavex.Project._Controller;
 
 namespace Gardavex.Project
 {

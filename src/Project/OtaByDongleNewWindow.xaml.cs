@@ -3,17 +3,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Reflection;
 using System.Windows.Threading;
-using Gardavex.Tool.CmdTool;
 using System.ComponentModel;
 using Gardavex.Console;
 using Gardavex.Project.FotaTool;
-using Gardavex.Project.ResourceTool;
 using Gardavex.Utility;
 using Gardavex.Project._Controller;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
-using Gardavex.Sdk.Port.Bt;
 
 namespace Gardavex.Project
 {

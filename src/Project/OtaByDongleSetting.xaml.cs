@@ -8,8 +8,6 @@ using System.IO;
 using Gardavex.Project._Controller;
 using Gardavex.Utility;
 using System.Text.RegularExpressions;
-using Gardavex.Uart;
-using Gardavex.Project.ToolBar;
 using Gardavex.UI.View.OtaByDongle;
 using Gardavex.Project.MpTool;
 

@@ -1,7 +1,4 @@
-using Gardavex.Device;
-using Gardavex.Logger;
 using Gardavex.Utility;
-using Gardavex.Connection;
 using System.IO.Ports;
 using System.Timers;
 using System.Windows.Forms;

@@ -342,7 +342,7 @@ namespace Gardavex.Project.FotaTool {
         /// <summary>
         /// Picking a row during a scan also ends the scan, freeing the port for an update.
         /// </summary>
-        private void dataGridInquiriedList_SelectedCellsChanged(object sender, Microsoft.Windows.Controls.SelectedCellsChangedEventArgs e) {
+        private void dataGridInquiriedList_SelectedCellsChanged(object sender, System.Windows.Controls.SelectedCellsChangedEventArgs e) {
             InquiryData153x data = this.dataGridInquiriedList.CurrentItem as InquiryData153x;
             if (data == null) return;
             binding_data.BarCodeBdAddress = data.bd_address;

@@ -17,7 +17,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Gardavex.Utility;
-using Gardavex.Project.ToolBar;
 
 namespace Gardavex.Project.FotaTool
 {
@@ -412,7 +411,7 @@ namespace Gardavex.Project.FotaTool
             btn.Background = color;
         }
 
-        private void dataGridInquiriedList_SelectedCellsChanged(object sender, Microsoft.Windows.Controls.SelectedCellsChangedEventArgs e)
+        private void dataGridInquiriedList_SelectedCellsChanged(object sender, System.Windows.Controls.SelectedCellsChangedEventArgs e)
         {
             InquiryData data = dataGridInquiriedList.CurrentItem as InquiryData;
             if (data == null)

@@ -1,5 +1,4 @@
 using Gardavex.Library.WpfConverter;
-using Gardavex.Library.XmlHelper;
 using Gardavex.Project;
 using Gardavex.Project.Console;
 using Gardavex.Project.MpTool.UiSource;

@@ -1,9 +1,6 @@
-using Gardavex.Library.Vm;
 using Gardavex.Project;
 using Gardavex.Project.Console;
 using Gardavex.Project.MpTool.UiSource;
-using Gardavex.Project.Mp_2_0;
-using Gardavex.Project.Mp_2_0.MpFlow;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

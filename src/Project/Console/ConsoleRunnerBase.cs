@@ -1,0 +1,7 @@
+namespace Gardavex.Project.Console
+{
+    public abstract class ConsoleRunnerBase
+    {
+        public abstract void Run();
+    }
+}
