@@ -50,6 +50,7 @@ namespace Gardavex.Project
         Gardavex.Project.MpTool.FlowSettingFile[] flow_setting_file = null;
         MpFlowSettingDialog[] open_setting_window = null;
         TestEnviGroup[] groups = null;
+        bool auto_start_requested = false;
 
         public void ConsoleCallFirstGroupStart()
         {
@@ -78,9 +79,10 @@ namespace Gardavex.Project
         {
             try
             {
+                // Only recorded here: the groups are created in Window_Initialized.
                 if (cmd_args != null && cmd_args.options.ContainsKey("auto-start"))
                 {
-                    this.ConsoleCallFirstGroupStart();
+                    this.auto_start_requested = true;
                 }
 
                 // Both arrays are sized from the path list. Two paths give two stations, one grid
@@ -145,6 +147,11 @@ namespace Gardavex.Project
                     this.groups[i] = new TestEnviGroup(this.open_setting_window[i], this.flow_setting_file[i], this.ui_binding_data);
                     this.main_grid.Children.Add(this.groups[i]);
                     Grid.SetRow(this.groups[i], i);
+                }
+
+                if (this.auto_start_requested)
+                {
+                    this.ConsoleCallFirstGroupStart();
                 }
             }
             catch (Exception te)

@@ -57,6 +57,7 @@ namespace Gardavex.Project
         PairingTask runDongleWindow = PairingTask.None;
         private System.Timers.Timer timer;
         private PrivilegeArg privilege_arg = new PrivilegeArg() { state = PrivilegeState.NotLogin };
+        private bool auto_start_requested = false;
 
         public MCSyncPairingWindow()
         {
@@ -135,7 +136,8 @@ namespace Gardavex.Project
         {
             try
             {
-                if (cmd_args != null && cmd_args.options.ContainsKey("auto-start")) ConsoleCallFirstGroupStart();
+                // Window_Initialized creates the groups, then starts the first one.
+                if (cmd_args != null && cmd_args.options.ContainsKey("auto-start")) auto_start_requested = true;
                 ProcessSelection ps = new ProcessSelection();
                 // ShowDialog blocks until the operator picks a process or aborts, so everything
                 // below sees the final choice.
@@ -323,7 +325,7 @@ namespace Gardavex.Project
                     }
                 }
 
-                
+                if (auto_start_requested) ConsoleCallFirstGroupStart();
             }
             catch (Exception exp)
             {

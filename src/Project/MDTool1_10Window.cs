@@ -47,6 +47,7 @@ namespace Gardavex.Project
 
         private System.Timers.Timer timer;
         private PrivilegeArg privilege_arg = new PrivilegeArg() { state = PrivilegeState.NotLogin };
+        private bool auto_start_requested = false;
 
         public MDTool1_10Window()
         {
@@ -115,8 +116,8 @@ namespace Gardavex.Project
             try
             {
                 // With auto-start the first station starts as soon as it is loaded, and the window
-                // closes when that run finishes.
-                if (cmd_args != null && cmd_args.options.ContainsKey("auto-start")) ConsoleCallFirstGroupStart();
+                // closes when that run finishes. Window_Initialized creates the station.
+                if (cmd_args != null && cmd_args.options.ContainsKey("auto-start")) auto_start_requested = true;
 
                 flow_setting_file = new FlowSettingFile[FLOW_SETTING_PATHs.Length];
                 open_setting_window = new MpFlowSettingDialog[FLOW_SETTING_PATHs.Length];
@@ -164,6 +165,7 @@ namespace Gardavex.Project
                     main_grid.Children.Add(groups[i]);
                     Grid.SetRow(groups[i], i);
                 }
+                if (auto_start_requested) ConsoleCallFirstGroupStart();
             }
             catch (Exception exp)
             {

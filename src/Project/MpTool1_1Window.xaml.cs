@@ -104,9 +104,9 @@ namespace Gardavex.Project
             {
                 // A relative flow_setting_path is resolved against the application base directory,
                 // and a missing file aborts startup.
-                if (this._ca != null && this._ca.options.ContainsKey("flow_setting_path"))
+                if (cmd_args != null && cmd_args.options.ContainsKey("flow_setting_path"))
                 {
-                    string joined = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, this._ca.options["flow_setting_path"]);
+                    string joined = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, cmd_args.options["flow_setting_path"]);
                     this.flow_setting_path = System.IO.Path.GetFullPath(joined);
                     if (!System.IO.File.Exists(this.flow_setting_path))
                     {
@@ -241,6 +241,7 @@ namespace Gardavex.Project
                 String fw_bin_name = System.IO.Path.GetFileNameWithoutExtension(fw_bin);
                 String fw_bin_device_name = flow_setting_file.unified_input.SelectNodes("FlashBin_device_name")[0].InnerText;
                 String fw_bin_bd_address = flow_setting_file.unified_input.SelectNodes("FlashBin_BD_address")[0].InnerText;
+                mp_tcb1to1_xml_fw_info.Content = "FW file name : " + fw_bin_name + "\nDevice : " + fw_bin_device_name + "\nBD addr: " + fw_bin_bd_address;
             }
             else
             {

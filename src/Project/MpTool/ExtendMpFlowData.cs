@@ -151,8 +151,15 @@ namespace Gardavex.Project.MpTool
     {
         public List<MpState> mp_state = new List<MpState>();
 
+        /// <summary>
+        /// A file that did not load leaves the list empty; the window closes then.
+        /// </summary>
         public void SetFlowSettingFile(FlowSettingFile flow_setting_file)
         {
+            if (flow_setting_file.environments == null)
+            {
+                return;
+            }
             List<string> names = new List<string>();
             foreach (System.Xml.XmlNode node in flow_setting_file.environments.ChildNodes)
             {

@@ -76,6 +76,8 @@ namespace Gardavex.UI.View
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            Current.DispatcherUnhandledException += Current_DispatcherUnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             try
             {
                 // Create the startup window
