@@ -111,7 +111,14 @@ namespace Gardavex.Project.MpTool
                         string message = null;
                         if (attendant.BeforeRunTask(envi_name, tasks[n], device.handle))
                         {
-                            result = RunTask(tasks[n], environment, device, devices, data, out message);
+                            try
+                            {
+                                result = RunTask(tasks[n], environment, device, devices, data, out message);
+                            }
+                            catch (Exception ex)
+                            {
+                                message = string.Format("{0}: {1}", tasks[n], ex.Message);
+                            }
                             if (!attendant.AfterRunTask(envi_name, tasks[n], result, device.handle) && result == 0)
                             {
                                 result = -1;
