@@ -15,7 +15,7 @@ namespace Gardavex.Project
 
         private readonly PasswordBox password_box = new PasswordBox { Width = 120, Margin = new Thickness(2) };
         private readonly Button login_button = new Button { Content = "Login", Margin = new Thickness(2), Padding = new Thickness(6, 0, 6, 0) };
-        private readonly Button logout_button = new Button { Content = "Logout", Margin = new Thickness(2), Padding = new Thickness(6, 0, 6, 0), IsEnabled = false };
+        private readonly Button logout_button = new Button { Content = "Logout", Margin = new Thickness(2), Padding = new Thickness(6, 0, 6, 0) };
 
         public ucPassword()
         {
@@ -38,16 +38,6 @@ namespace Gardavex.Project
             };
         }
 
-        private bool _isLogin;
-        public bool isLogin
-        {
-            get { return _isLogin; }
-            set
-            {
-                _isLogin = value;
-                login_button.IsEnabled = password_box.IsEnabled = !value;
-                logout_button.IsEnabled = value;
-            }
-        }
+        public bool isLogin { get; set; }
     }
 }
