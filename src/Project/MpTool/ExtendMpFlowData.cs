@@ -37,7 +37,6 @@ namespace Gardavex.Project.MpTool
                 if (!datas.TryGetValue(envi_name, out data))
                 {
                     data = new ExtendMpFlowDataInner { name = envi_name };
-                    data.PropertyChanged += (sender, e) => OnDataChanged(envi_name, e.PropertyName);
                     datas.Add(envi_name, data);
                     NotifyPropertyChanged("entries");
                 }
@@ -51,10 +50,6 @@ namespace Gardavex.Project.MpTool
         public List<ExtendMpFlowDataInner> entries
         {
             get { lock (datas) { return datas.Values.ToList(); } }
-        }
-
-        protected virtual void OnDataChanged(string envi_name, string property_name)
-        {
         }
 
         public void ReportStart(string envi_name)
@@ -149,7 +144,12 @@ namespace Gardavex.Project.MpTool
     /// </summary>
     public class MpFlowData : ExtendMpFlowData
     {
-        public List<MpState> mp_state = new List<MpState>();
+        public readonly StateList mp_state;
+
+        public MpFlowData()
+        {
+            mp_state = new StateList(this);
+        }
 
         /// <summary>
         /// A file that did not load leaves the list empty; the window closes then.
@@ -166,30 +166,36 @@ namespace Gardavex.Project.MpTool
                 names.Add(node.Name);
             }
             CreateEnviList(names);
-            lock (mp_state)
-            {
-                while (mp_state.Count < entries.Count)
-                {
-                    mp_state.Add(MpState.Standby);
-                }
-            }
         }
 
-        protected override void OnDataChanged(string envi_name, string property_name)
+        /// <summary>
+        /// The states of the entries, read and written by position.
+        /// </summary>
+        public class StateList : IEnumerable<MpState>
         {
-            if (property_name != "mp_state")
+            private readonly ExtendMpFlowData owner;
+
+            public StateList(ExtendMpFlowData owner)
             {
-                return;
+                this.owner = owner;
             }
-            lock (mp_state)
+
+            public int Count { get { return owner.entries.Count; } }
+
+            public MpState this[int index]
             {
-                List<ExtendMpFlowDataInner> list = entries;
-                while (mp_state.Count < list.Count)
-                {
-                    mp_state.Add(MpState.Standby);
-                }
-                int index = list.FindIndex(d => d.name == envi_name);
-                mp_state[index] = list[index].mp_state;
+                get { return owner.entries[index].mp_state; }
+                set { owner.entries[index].mp_state = value; }
+            }
+
+            public IEnumerator<MpState> GetEnumerator()
+            {
+                return owner.entries.Select(e => e.mp_state).GetEnumerator();
+            }
+
+            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+            {
+                return GetEnumerator();
             }
         }
     }
