@@ -113,12 +113,10 @@ namespace BtApiLib
         public void InquiryNew() { Inquiry(true); }
 
         /// <summary>
-        /// A scan ends inside the inquiry call, so there is none left to cancel; the dongle only
-        /// has to be open.
+        /// A scan ends inside the inquiry call, so there is never one left to cancel.
         /// </summary>
         public void InquiryCancel()
         {
-            RequirePort();
         }
 
         public void ResetAirDongle()
