@@ -14,6 +14,9 @@ namespace BtApiLib
         public const int INQUIRY_COMMAND = 2;
         public const int UPGRADE_COMMAND = 8;
 
+        /// <summary>The key that holds a device's name, written when the name is updated.</summary>
+        private const ushort DEVICE_NAME_KEY = 0xF202;
+
         private SimulatedDevice port_device;
         private SimulatedDevice connected;
         private readonly Dictionary<int, Action<string, string>> callbacks = new Dictionary<int, Action<string, string>>();
@@ -97,7 +100,11 @@ namespace BtApiLib
                 {
                     payload.Add(0);
                 }
-                byte[] name = Encoding.UTF8.GetBytes(device.Name);
+                byte[] name;
+                if (!device.NvKeys.TryGetValue(DEVICE_NAME_KEY, out name))
+                {
+                    name = Encoding.UTF8.GetBytes(device.Name);
+                }
                 payload.Add((byte)(name.Length + 1));
                 payload.Add(9);
                 payload.AddRange(name);

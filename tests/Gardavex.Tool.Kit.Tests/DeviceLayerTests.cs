@@ -17,8 +17,7 @@ namespace Gardavex.Tool.Kit.Tests
         private const string DEVICES =
             "<Device BdAddress='A0B0C0000003' Name='Dongle' FwVersion='D1' Port='COM3'>" +
             "  <NvKey Id='0x1813'>00</NvKey></Device>" +
-            "<Device BdAddress='001122334455' Name='Earbud L' Rssi='-45' FwVersion='v1.0.0'>" +
-            "  <NvKey Id='0xF202'>4F6C64</NvKey></Device>" +
+            "<Device BdAddress='001122334455' Name='Earbud L' Rssi='-45' FwVersion='v1.0.0' />" +
             "<Device BdAddress='0011223344AA' Name='Headset' Rssi='-60' FwVersion='v1.0.0' />" +
             "<Device BdAddress='0011223344BB' Name='Off' Rssi='-30' Powered='false' />";
 
@@ -81,7 +80,8 @@ namespace Gardavex.Tool.Kit.Tests
         public void UpdateNvr_WritesTheDeviceNameKeysAndLoadNvAsNvrFileWritesThemBack()
         {
             Devices.Use(DEVICES);
-            BtApiHandle handle = OpenDongle(new List<string>(), BtApiCommand.RACE_AIR_DONGLE_UPGRADE);
+            List<string> messages = new List<string>();
+            BtApiHandle handle = OpenDongle(messages, BtApiCommand.RACE_AIR_DONGLE_INQUIRY);
             // as OtaByDongleNewToolCell.writeDevnameNvr writes it
             byte[] name = Encoding.UTF8.GetBytes("New Name");
             string nvr = Devices.TempFile("ota.nvr");
@@ -97,6 +97,26 @@ namespace Gardavex.Tool.Kit.Tests
             Assert.Equal(new[] { "&0xF202 = " + DataConverter.byteArrayToHexString(name), "&0xF203 = " + DataConverter.byteArrayToHexString(name) },
                 File.ReadAllLines(backup));
             Assert.Equal(-1, handle.updateNvr(Devices.TempFile("missing.nvr"), "001122334455", true, true, 0));
+
+            // a rescan reports the new name
+            handle.inquiry_new();
+            ObserverMsgResult first = XmlSerializeHelper.Deserialize<ObserverMsgResult>(messages[0].Split('|')[1], "Result");
+            Assert.Equal("New Name", new InquiryData153x(Payload(first)).device_name);
+        }
+
+        [Fact]
+        public void CreateHandle_GivesADestroyedHandlesIdBack()
+        {
+            int first = BtApiManager.Inst.createHandle();
+            int middle = BtApiManager.Inst.createHandle();
+            int last = BtApiManager.Inst.createHandle();
+            BtApiManager.Inst.destroyHandle(middle);
+
+            Assert.Equal(middle, BtApiManager.Inst.createHandle());
+            foreach (int id in new[] { first, middle, last })
+            {
+                BtApiManager.Inst.destroyHandle(id);
+            }
         }
 
         [Fact]

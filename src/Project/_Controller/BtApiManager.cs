@@ -14,13 +14,20 @@ namespace Gardavex.Project._Controller
         public static BtApiManager Inst { get { return _instance; } }
 
         private readonly Dictionary<int, BtApiHandle> handles = new Dictionary<int, BtApiHandle>();
-        private int next_id = 0;
 
+        /// <summary>
+        /// The lowest id not in use, so a destroyed handle's id comes back: the OTA cells use
+        /// their id as a dongle slot index.
+        /// </summary>
         public int createHandle()
         {
             lock (handles)
             {
-                int id = next_id++;
+                int id = 0;
+                while (handles.ContainsKey(id))
+                {
+                    id++;
+                }
                 handles.Add(id, new BtApiHandle());
                 return id;
             }
