@@ -800,8 +800,8 @@ namespace Gardavex.Project.FotaTool
                 BtApiManager.Inst.getHandleById(id).DisconnectDeviceByDongle();
                 BtApiManager.Inst.getHandleById(id).closeComport();
                 resetDongle();
-                // This result is shown on the Dump Flash button, because the sleep-mode actions
-                // have no button of their own in this layout.
+                // The sleep-mode buttons keep their colour; the result is shown on the Dump Flash
+                // button.
                 updateButtonBackground(this.btnDumpFlash, Brushes.LightGreen);
                 MessageBox.Show("Change Sleep Mode Completed", "Change Succeeded", MessageBoxButton.OK, MessageBoxImage.Information);
             }
