@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Windows;
 using System.Windows.Controls;
 using Gardavex.Library;
@@ -187,7 +188,7 @@ namespace Gardavex.Project
         /// </summary>
         public bool SubmitPassword(String p)
         {
-            if (p == "11111")
+            if (p == ConfigurationManager.AppSettings["LoginPassword"])
             {
                 Login(new PrivilegeArg(){ state = PrivilegeState.omp});
                 return true;

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -352,7 +353,7 @@ namespace Gardavex.Project
         {
             // Only an exact match grants admin; any other input returns false and keeps the
             // current privilege.
-            if (p == "11111")
+            if (p == ConfigurationManager.AppSettings["LoginPassword"])
             {
                 Login(new PrivilegeArg() { state = PrivilegeState.AdminLogin });
                 return true;

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -210,7 +211,7 @@ namespace Gardavex.Project
         /// </summary>
         public bool SubmitPassword(string p)
         {
-            if (p == "11111")
+            if (p == ConfigurationManager.AppSettings["LoginPassword"])
             {
                 Login(new PrivilegeArg() { state = PrivilegeState.AdminLogin });
                 return true;

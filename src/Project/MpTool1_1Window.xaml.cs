@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -150,7 +151,7 @@ namespace Gardavex.Project
 
         public bool SubmitPassword(string p)
         {
-            if (p == "11111")
+            if (p == ConfigurationManager.AppSettings["LoginPassword"])
             {
                 Login(new PrivilegeArg { state = PrivilegeState.EngineerMode });
                 return true;

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using Microsoft.Win32.SafeHandles;
 using System.ComponentModel;
 using Gardavex.Utility;
@@ -239,7 +240,7 @@ namespace Gardavex.Project
         {
             // Only this exact string grants ROOT; every other input leaves the privilege unchanged
             // and returns false.
-            if (p == "11111")
+            if (p == ConfigurationManager.AppSettings["LoginPassword"])
             {
                 Login(new PrivilegeArg { state = PrivilegeState.ROOT });
                 return true;

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Windows;
 using System.Windows.Controls;
 using System.Reflection;
@@ -162,7 +163,7 @@ namespace Gardavex.Project
         /// </summary>
         private void ucPassword_submit_event_func(string password)
         {
-            if (password == "11111")
+            if (password == ConfigurationManager.AppSettings["LoginPassword"])
             {
                 fota_tool_description.IsEngeneerMode = true;
                 setEngineerMode(true);
@@ -256,14 +257,12 @@ namespace Gardavex.Project
                         Main.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                         Main.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
                         break;
-                    // Eight cells use 4 columns and 4 rows.
+                    // Eight cells use 4 columns and 2 rows.
                     case 8:
                         Main.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                         Main.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                         Main.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                         Main.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                        Main.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                        Main.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
                         Main.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
                         Main.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
                         break;
@@ -281,11 +280,11 @@ namespace Gardavex.Project
                     OtaByDongleNewToolCell new_cell = new OtaByDongleNewToolCell { id = handle };
                     new_cell.SetBindingData(fota_tool_description);
                     this.Main.Children.Add(new_cell);
-                    // Column is idx modulo the column count, and row is idx divided by the row
-                    // count. With 8 cells in a 4x4 grid, idx 5 goes to column 1, row 1. With 2
+                    // Column is idx modulo the column count, and row is idx divided by the column
+                    // count. With 8 cells in a 4x2 grid, idx 5 goes to column 1, row 1. With 2
                     // cells in a 2x1 grid, idx 1 goes to column 1, row 0.
                     Grid.SetColumn(new_cell, (idx % COLUMN_MAX_COUNT));
-                    Grid.SetRow(new_cell, (idx / ROW_MAX_COUNT));
+                    Grid.SetRow(new_cell, (idx / COLUMN_MAX_COUNT));
                 }
             }
             catch (Exception exp)

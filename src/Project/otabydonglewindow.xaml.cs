@@ -1,6 +1,7 @@
 using Gardavex.Console;
 using Microsoft.Win32;
 using System;
+using System.Configuration;
 using System.ComponentModel;
 using System.IO;
 using System.Reflection;
@@ -109,7 +110,7 @@ namespace Gardavex.Project
 
         private void ucPassword_submit_event_func(string password)
         {
-            if (password == "11111")
+            if (password == ConfigurationManager.AppSettings["LoginPassword"])
             {
                 fota_tool_description.IsEngeneerMode = true;
                 viewPassword.isLogin = true;

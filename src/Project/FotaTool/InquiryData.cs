@@ -74,12 +74,12 @@ namespace Gardavex.Project.FotaTool
                 switch (data_type) {
                     case 8:
                     case 9:
-                        byte[] device_name_data = new byte[data_len - 1];
                         // A name record longer than the remaining data is cut to what is left
                         // instead of failing.
                         if (data_len - 1 + cur_index > data.Length) {
                             data_len = data.Length - cur_index + 1;
                         }
+                        byte[] device_name_data = new byte[data_len - 1];
                         Array.Copy(data, cur_index, device_name_data, 0, data_len-1);
                         _device_name = Encoding.UTF8.GetString(device_name_data);
                         if (data_type == 8) {
@@ -98,8 +98,7 @@ namespace Gardavex.Project.FotaTool
         }
 
         /// <summary>
-        /// Stronger RSSI sorts first; equal values never return 0, and non-InquiryData objects
-        /// compare as equal.
+        /// Stronger RSSI sorts first; equal values, and non-InquiryData objects, compare as equal.
         /// </summary>
         public int CompareTo(object obj)
         {
@@ -107,6 +106,9 @@ namespace Gardavex.Project.FotaTool
                 InquiryData data_to_compare = obj as InquiryData;
                 if (data_to_compare._rssi < this._rssi) {
                     return -1;
+                }
+                if (data_to_compare._rssi == this._rssi) {
+                    return 0;
                 }
                 return 1;
             }

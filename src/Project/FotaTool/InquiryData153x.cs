@@ -86,9 +86,9 @@ namespace Gardavex.Project.FotaTool
                     // name gets "..." appended. Parsing stops at the first name found.
                     if (data_type_define == 0x09 || data_type_define == 0x08)
                     {
-                        byte[] dattmparray = new byte[fieldLength - 1];
                         // A name that runs past the end of the buffer is cut at the buffer's end.
                         if (fieldLength - 1 + parseIdx > data.Length) {  fieldLength = data.Length - parseIdx + 1; }
+                        byte[] dattmparray = new byte[fieldLength - 1];
                         Array.Copy(data, parseIdx, dattmparray, 0, fieldLength - 1);
                         _device_name = System.Text.Encoding.UTF8.GetString(dattmparray);
                         if (data_type_define == 0x08)
@@ -102,8 +102,8 @@ namespace Gardavex.Project.FotaTool
             }
         }
         /// <summary>
-        /// Stronger signal sorts first. Equal RSSI still returns 1, and anything that is not an
-        /// inquiry result compares as 0.
+        /// Stronger signal sorts first. Equal RSSI, and anything that is not an inquiry result,
+        /// compares as 0.
         /// </summary>
         public int CompareTo(object obj)
         {
@@ -114,6 +114,7 @@ namespace Gardavex.Project.FotaTool
                 {
                     return -1;
                 }
+                else if (comparedata._rssi == this._rssi) return 0;
                 else return 1;
             }
             else return 0;

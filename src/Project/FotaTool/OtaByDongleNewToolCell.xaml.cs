@@ -63,8 +63,10 @@ namespace Gardavex.Project.FotaTool {
                     throw new Exception("Xaml file not exist");
                 }
                 mainGrid.Children.Clear();
-                StreamReader reader = new StreamReader(binding_data.CellXml.XamlPath);
-                UIElement cell = System.Windows.Markup.XamlReader.Load(reader.BaseStream) as UIElement;
+                UIElement cell;
+                using (StreamReader reader = new StreamReader(binding_data.CellXml.XamlPath)) {
+                    cell = System.Windows.Markup.XamlReader.Load(reader.BaseStream) as UIElement;
+                }
                 mainGrid.Children.Add(cell);
             }
         }
@@ -210,10 +212,9 @@ namespace Gardavex.Project.FotaTool {
                         }
                     }
                     if (id_struct == null) return;
-                    int rssi = -100;
-                    // TryParse always writes its out value, so when RSSI does not parse, rssi ends
-                    // as 0 rather than the -100 set above.
-                    int.TryParse(id_struct.RSSI, out rssi);
+                    int rssi;
+                    // An RSSI that does not parse counts as -100.
+                    if (!int.TryParse(id_struct.RSSI, out rssi)) rssi = -100;
                     // Results at or below the threshold are dropped, e.g. with a threshold of -70,
                     // -70 is skipped and -69 is kept.
                     if (rssi <= fota_tool_description.InquiryRssiThreshold) return;
@@ -470,6 +471,10 @@ namespace Gardavex.Project.FotaTool {
             tbPresFwVer.Text = "";
         }
         private void UpdateNvr_Click(object sender, RoutedEventArgs e) {
+            if (binding_data.IsUpdateRunning) {
+                return;
+            }
+            binding_data.IsUpdateRunning = true;
             initVersion();
             System.Threading.Thread th = new System.Threading.Thread(UpdateNvr);
             th.Start();
@@ -513,6 +518,7 @@ namespace Gardavex.Project.FotaTool {
             if (binding_data.IsUpdateRunning) {
                 return;
             }
+            binding_data.IsUpdateRunning = true;
             initVersion();
             System.Threading.Thread th = new System.Threading.Thread(UpdateDevName);
             th.Start();
@@ -568,11 +574,11 @@ namespace Gardavex.Project.FotaTool {
         public void UpdateAll() {
             binding_data.IsUpdateRunning = true;
             string bda = binding_data.BarCodeBdAddress;
-            // The target address is registered for this cell while the update runs and cleared to
-            // an empty string at the end, on success or failure.
-            DongleFotaGlobal.Inst.setDeviceBDA(id, bda);
             try {
                 init();
+                // The target address is registered for this cell while the update runs and cleared
+                // to an empty string at the end, on success or failure, under the id init gave.
+                DongleFotaGlobal.Inst.setDeviceBDA(id, bda);
                 _Controller.BtApiManager.Inst.getHandleById(id).openComport(binding_data.DongleComport, "3000000", true, "h4");
                 _Controller.BtApiManager.Inst.getHandleById(id).registerCallback(
                     Gardavex.Project._Controller.BtApiCommand.RACE_AIR_DONGLE_UPGRADE,
@@ -629,6 +635,12 @@ namespace Gardavex.Project.FotaTool {
         }
 
         private void Update_Click(object sender, RoutedEventArgs e) {
+            // The repeat timer calls this from a thread-pool thread, so it is re-posted to the UI
+            // thread first.
+            if (!Application.Current.Dispatcher.CheckAccess()) {
+                Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => { Update_Click(sender, e); }));
+                return;
+            }
             if (binding_data.IsUpdateRunning) {
                 return;
             }
@@ -641,13 +653,14 @@ namespace Gardavex.Project.FotaTool {
                 tbProgress.Text = "Please select device first";
                 return;
             }
+            binding_data.IsUpdateRunning = true;
             initVersion();
             System.Threading.Thread th = new System.Threading.Thread(UpdateAll);
             th.Start();
         }
         /// <summary>
-        /// Runs on a worker thread but shows a file dialog first; the dump covers 0x200000 bytes,
-        /// that is 2,097,152 bytes from address 0.
+        /// Runs on an STA worker thread and shows a file dialog first; the dump covers 0x200000
+        /// bytes, that is 2,097,152 bytes from address 0.
         /// </summary>
         public void ReadFlash() {
             Microsoft.Win32.SaveFileDialog sfd = new Microsoft.Win32.SaveFileDialog() {
@@ -702,8 +715,12 @@ namespace Gardavex.Project.FotaTool {
             binding_data.IsUpdateRunning = false;
         }
         private void DumpFlash_Click(object sender, RoutedEventArgs e) {
+            if (binding_data.IsUpdateRunning) {
+                return;
+            }
             initVersion();
             System.Threading.Thread th = new System.Threading.Thread(ReadFlash);
+            th.SetApartmentState(System.Threading.ApartmentState.STA);
             th.Start();
         }
         /// <summary>
@@ -818,6 +835,9 @@ namespace Gardavex.Project.FotaTool {
             binding_data.IsUpdateRunning = false;
         }
         private void BackupNvr_Click(object sender, RoutedEventArgs e) {
+            if (binding_data.IsUpdateRunning) {
+                return;
+            }
             Microsoft.Win32.SaveFileDialog sfd = new Microsoft.Win32.SaveFileDialog() {
                 Filter = "Gardavex NV File|*.nvr"
             };

@@ -82,7 +82,11 @@ namespace Gardavex.Project.FotaTool
                     throw new Exception("Xaml file not exist");
                 }
                 mainGrid.Children.Clear();
-                UIElement element = XamlReader.Load(new StreamReader(binding_data.CellXml.XamlPath).BaseStream) as UIElement;
+                UIElement element;
+                using (StreamReader reader = new StreamReader(binding_data.CellXml.XamlPath))
+                {
+                    element = XamlReader.Load(reader.BaseStream) as UIElement;
+                }
                 mainGrid.Children.Add(element);
             }
 
@@ -90,7 +94,7 @@ namespace Gardavex.Project.FotaTool
         /// <summary>
         /// Runs on a timer thread 15 s after an inquiry starts and ends it if no InquiryFinished
         /// arrived. It closes the port and resets the dongle, then frees the panel for other
-        /// operations.
+        /// operations, and lets the next auto tick start a new inquiry.
         /// </summary>
         private void inquiryElapsed(object sender, ElapsedEventArgs e)
         {
@@ -100,6 +104,7 @@ namespace Gardavex.Project.FotaTool
 
             binding_data.IsUpdateRunning = false;
             binding_data.IsInquiryRunning = false;
+            _is_auto_fota_ongoing = false;
         }
         private void Inquiry_Click(object sender, RoutedEventArgs e)
         {
@@ -237,10 +242,9 @@ namespace Gardavex.Project.FotaTool
                     {
                         return;
                     }
-                    // If RSSI does not parse, TryParse sets the value to 0, not to the -100 given
-                    // here. An unparsable RSSI is therefore compared as 0 against the threshold.
-                    int int_RssiThreshold = -100;
-                    int.TryParse(data.RSSI, out int_RssiThreshold);
+                    // An RSSI that does not parse is compared as -100 against the threshold.
+                    int int_RssiThreshold;
+                    if (!int.TryParse(data.RSSI, out int_RssiThreshold)) int_RssiThreshold = -100;
                     // A device is dropped when its RSSI is at or below the threshold. With a
                     // threshold of -70, a device at -70 is hidden and one at -69 is listed.
                     if (int_RssiThreshold <= this.fota_tool_description.InquiryRssiThreshold)
@@ -463,8 +467,8 @@ namespace Gardavex.Project.FotaTool
 
         }
         /// <summary>
-        /// Runs on a worker thread. UI changes go through updateButtonBackground and WriteMessage,
-        /// and IsUpdateRunning is set here, not by the click handler.
+        /// Runs on a worker thread. UI changes go through updateButtonBackground and WriteMessage.
+        /// The click handler has already set IsUpdateRunning, so no second operation starts meanwhile.
         /// </summary>
         public void UpdateNvr()
         {
@@ -512,11 +516,16 @@ namespace Gardavex.Project.FotaTool
             tbPresFwVer.Text = "";
         }
         /// <summary>
-        /// Unlike Update and Update Device Name, this handler does not check IsUpdateRunning before
-        /// starting its thread.
+        /// Like Update and Update Device Name, this handler starts nothing while another dongle
+        /// operation runs.
         /// </summary>
         private void UpdateNvr_Click(object sender, RoutedEventArgs e)
         {
+            if (binding_data.IsUpdateRunning)
+            {
+                return;
+            }
+            binding_data.IsUpdateRunning = true;
             initVersion();
             Thread update_nvr_thread = new Thread(UpdateNvr);
             update_nvr_thread.Start();
@@ -576,6 +585,7 @@ namespace Gardavex.Project.FotaTool
             {
                 return;
             }
+            binding_data.IsUpdateRunning = true;
             initVersion();
             Thread thread = new Thread(UpdateDevName);
             thread.Start();
@@ -701,6 +711,7 @@ namespace Gardavex.Project.FotaTool
             {
                 return;
             }
+            binding_data.IsUpdateRunning = true;
             initVersion();
             Thread thread = new Thread(UpdateAll);
             thread.Start();
@@ -740,6 +751,7 @@ namespace Gardavex.Project.FotaTool
             {
                 return;
             }
+            binding_data.IsUpdateRunning = true;
             initVersion();
             Thread thread = new Thread(UpdatePackage);
             thread.Start();
@@ -822,6 +834,11 @@ namespace Gardavex.Project.FotaTool
         }
         private void DisableSleepMode_Click(object sender, RoutedEventArgs e)
         {
+            if (binding_data.IsUpdateRunning)
+            {
+                return;
+            }
+            binding_data.IsUpdateRunning = true;
             initVersion();
             Thread thread = new Thread(DisableSleepMode);
             thread.Start();
@@ -833,15 +850,19 @@ namespace Gardavex.Project.FotaTool
         }
         private void RestoreSleepMode_Click(object sender, RoutedEventArgs e)
         {
+            if (binding_data.IsUpdateRunning)
+            {
+                return;
+            }
+            binding_data.IsUpdateRunning = true;
             initVersion();
             Thread thread = new Thread(RestoreSleepMode);
             thread.Start();
 
         }
         /// <summary>
-        /// Shows a dialog before starting, but this method runs on a worker thread that
-        /// DumpFlash_Click starts. The dialog therefore opens off the UI thread, on a thread whose
-        /// apartment state this code does not set.
+        /// Shows a dialog before starting. This method runs on the worker thread that
+        /// DumpFlash_Click starts as an STA thread, which the dialog needs.
         /// </summary>
         public void ReadFlash()
         {
@@ -912,8 +933,13 @@ namespace Gardavex.Project.FotaTool
         }
         private void DumpFlash_Click(object sender, RoutedEventArgs e)
         {
+            if (binding_data.IsUpdateRunning)
+            {
+                return;
+            }
             initVersion();
             Thread thread = new Thread(ReadFlash);
+            thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
         }
 
@@ -1049,6 +1075,10 @@ namespace Gardavex.Project.FotaTool
 
         private void BackupNvr_Click(object sender, RoutedEventArgs e)
         {
+            if (binding_data.IsUpdateRunning)
+            {
+                return;
+            }
             SaveFileDialog dlg = new SaveFileDialog();
             dlg.Filter = "Gardavex NV File|*.nvr";
             if (dlg.ShowDialog().Value)
