@@ -41,12 +41,14 @@ namespace Gardavex.Project
         }
 
         /// <summary>
-        /// Adds rows and groups for the given files after the base constructor, whose Initialized
-        /// handler has already built groups; the group array is replaced with this new set.
+        /// Replaces the rows and groups that the base constructor's Initialized handler built with
+        /// rows and groups for the given files.
         /// </summary>
         public DfuToolviaUsbHidWindow(FlowSettingFile[] flow_setting_files, MpFlowSettingDialog[] open_setting_windows)
             : this()
         {
+            main_grid.Children.Clear();
+            main_grid.RowDefinitions.Clear();
             flow_setting_file = flow_setting_files;
             groups = new TestEnviSingleGroup[flow_setting_files.Length];
             for (int iTestEnviGrp = 0; iTestEnviGrp < flow_setting_files.Length; iTestEnviGrp++)
@@ -56,12 +58,14 @@ namespace Gardavex.Project
                 main_grid.Children.Add(groups[iTestEnviGrp]);
                 Grid.SetRow(groups[iTestEnviGrp], iTestEnviGrp);
             }
- 
+            if (auto_start)
+            {
+                this.ConsoleCallFirstGroupStart();
+            }
         }
 
         /// <summary>
-        /// Stops the field timer; the timer started at load is a local and is not reached from
-        /// here.
+        /// Stops the timer started at load, if closing has not stopped it already.
         /// </summary>
         ~DfuToolviaUsbHidWindow()
         {
@@ -157,7 +161,8 @@ namespace Gardavex.Project
         }
 
         /// <summary>
-        /// Closing is refused while a run is in progress so a firmware update is not cut off.
+        /// Closing is refused while a run is in progress so a firmware update is not cut off;
+        /// otherwise the group timer stops.
         /// </summary>
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
@@ -170,6 +175,10 @@ namespace Gardavex.Project
                     System.Windows.Forms.MessageBoxButtons buttons = System.Windows.Forms.MessageBoxButtons.OK;
                     System.Windows.Forms.MessageBox.Show(message, title, buttons);
                     e.Cancel = true;
+                }
+                else if (timer != null)
+                {
+                    timer.Stop();
                 }
             }
             catch
@@ -214,7 +223,7 @@ namespace Gardavex.Project
         {
             // Elapsed fires on a thread-pool thread, not the UI thread; every interval all group
             // timers refresh.
-            System.Timers.Timer timer = new System.Timers.Timer { Interval = timer_interval };
+            timer = new System.Timers.Timer { Interval = timer_interval };
 
             timer.Elapsed += new System.Timers.ElapsedEventHandler((sss, eee) =>
             {

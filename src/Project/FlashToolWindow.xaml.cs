@@ -117,11 +117,13 @@ namespace Gardavex.Project
 
         /// <summary>
         /// The caller's arrays replace the loaded ones. open_setting_windows needs at least as many
-        /// entries as flow_setting_files. Rows are appended to main_grid after any added by
-        /// Window_Initialized.
+        /// entries as flow_setting_files. The rows and stations that Window_Initialized built give
+        /// way to the caller's.
         /// </summary>
         public FlashToolWindow(FlowSettingFile[] flow_setting_files, MpFlowSettingDialog[] open_setting_windows) : this()
         {
+            this.main_grid.Children.Clear();
+            this.main_grid.RowDefinitions.Clear();
             this.flow_setting_file = flow_setting_files;
             this.groups = new TestEnviGroup[flow_setting_files.Length];
 
@@ -131,6 +133,11 @@ namespace Gardavex.Project
                 this.groups[i] = new TestEnviGroup(open_setting_windows[i], flow_setting_files[i], this.ui_binding_data);
                 this.main_grid.Children.Add(this.groups[i]);
                 Grid.SetRow(this.groups[i], i);
+            }
+
+            if (this.auto_start_requested)
+            {
+                this.ConsoleCallFirstGroupStart();
             }
         }
 
@@ -170,12 +177,16 @@ namespace Gardavex.Project
         {
             try
             {
-                // The close is cancelled while a run is in progress. An exception from this check
-                // is swallowed, and the close then goes ahead.
+                // The close is cancelled while a run is in progress; otherwise the station timer
+                // stops. An exception from this check is swallowed, and the close then goes ahead.
                 if (this.ui_binding_data.IsRunning == true)
                 {
                     System.Windows.Forms.MessageBox.Show("Flash Tool is running.\nCannot close tool.", "Information", System.Windows.Forms.MessageBoxButtons.OK);
                     e.Cancel = true;
+                }
+                else if (this.timer != null)
+                {
+                    this.timer.Stop();
                 }
             }
             catch { }
@@ -233,7 +244,7 @@ namespace Gardavex.Project
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            System.Timers.Timer timer = new System.Timers.Timer() { Interval = this.timer_interval };
+            this.timer = new System.Timers.Timer() { Interval = this.timer_interval };
             // Elapsed runs on a thread-pool thread, so UpdateAllTimer is called off the UI thread
             // once per interval.
             timer.Elapsed += new ElapsedEventHandler((sss, eee) =>

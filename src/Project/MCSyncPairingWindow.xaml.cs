@@ -76,9 +76,17 @@ namespace Gardavex.Project
             }
         }
 
+        /// <summary>
+        /// The caller's files replace the station that Window_Initialized built, as earbud groups;
+        /// with the set-up aborted there is no grid, and the queued Close ends the window.
+        /// </summary>
         public MCSyncPairingWindow(FlowSettingFile[] flow_setting_files, MpFlowSettingDialog[] open_setting_windows)
             : this()
         {
+            if (main_grid == null) return;
+            main_grid.Children.Clear();
+            main_grid.RowDefinitions.Clear();
+            runDongleWindow = PairingTask.None;
             flow_setting_file = flow_setting_files;
             groups = new TestPairEnviGroup[flow_setting_files.Length];
 
@@ -89,6 +97,7 @@ namespace Gardavex.Project
                 main_grid.Children.Add(groups[i]);
                 Grid.SetRow(groups[i], i);
             }
+            if (auto_start_requested) ConsoleCallFirstGroupStart();
         }
 
         ~MCSyncPairingWindow()
@@ -341,7 +350,7 @@ namespace Gardavex.Project
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-
+            if (timer != null) timer.Stop();
         }
 
         private void ucPassword_logout_event_func()
@@ -377,7 +386,7 @@ namespace Gardavex.Project
         {
             // Elapsed runs on a thread-pool thread every timer_interval milliseconds (1000 means
             // once a second), so UpdateAllTimer is called off the UI thread.
-            System.Timers.Timer timer = new System.Timers.Timer();
+            timer = new System.Timers.Timer();
             timer.Interval = timer_interval;
             if (runDongleWindow == PairingTask.Dongle_HID_MCSync || runDongleWindow == PairingTask.LE_Audio_SIRK_MCSync)
             {

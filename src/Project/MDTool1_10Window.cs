@@ -64,11 +64,13 @@ namespace Gardavex.Project
 
         /// <summary>
         /// Chains to the parameterless constructor first, so the default files are loaded and rows
-        /// built before the caller's files replace the arrays.
+        /// built before the caller's files replace the arrays, the rows and the groups.
         /// </summary>
         public MDTool1_10Window(FlowSettingFile[] flow_setting_files, MpFlowSettingDialog[] open_setting_windows)
             : this()
         {
+            main_grid.Children.Clear();
+            main_grid.RowDefinitions.Clear();
             flow_setting_file = flow_setting_files;
             groups = new TestEnviGroupWoTCB[flow_setting_files.Length];
 
@@ -81,6 +83,7 @@ namespace Gardavex.Project
                 main_grid.Children.Add(groups[i]);
                 Grid.SetRow(groups[i], i);
             }
+            if (auto_start_requested) ConsoleCallFirstGroupStart();
         }
 
         ~MDTool1_10Window()
@@ -184,7 +187,7 @@ namespace Gardavex.Project
             try
             {
                 // While any station reports a run in progress, cancelling the event keeps the
-                // window open.
+                // window open; otherwise the station timer stops.
                 if (ui_binding_data.IsRunning == true)
                 {
                     string messageBoxText = "MP Tool is running.\nCannot close tool.";
@@ -192,6 +195,10 @@ namespace Gardavex.Project
                     System.Windows.Forms.MessageBoxButtons button = System.Windows.Forms.MessageBoxButtons.OK;
                     System.Windows.Forms.MessageBox.Show(messageBoxText, caption, button);
                     e.Cancel = true;
+                }
+                else if (timer != null)
+                {
+                    timer.Stop();
                 }
             }
             catch
@@ -237,7 +244,7 @@ namespace Gardavex.Project
         /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            System.Timers.Timer timer = new System.Timers.Timer();
+            timer = new System.Timers.Timer();
             timer.Interval = timer_interval;
             timer.Elapsed += (ss, ee) =>
             {

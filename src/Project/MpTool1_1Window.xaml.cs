@@ -85,13 +85,17 @@ namespace Gardavex.Project
 		}
 
         /// <summary>
-        /// The supplied file is assigned only after this() has already given the old instance to
-        /// mp_flow_data, mp_flow and the setting dialog.
+        /// this() has already given the default file to mp_flow_data, mp_flow and the setting
+        /// dialog, so the supplied file is handed to each of them again.
         /// </summary>
         public MpTool1_1Window(Gardavex.Project.MpTool.FlowSettingFile flow_setting_file)
             : this()
         {
             this.flow_setting_file = flow_setting_file;
+            mp_flow_data.SetFlowSettingFile(flow_setting_file);
+            mp_flow.SetFlowSettingFile(flow_setting_file);
+            setting_window = new MpFlowSettingDialog(flow_setting_file);
+            Gardavex.Project.MpTool.MenuObjectSingleton.Inst.open_setting_window = new MpFlowSettingDialog[] { setting_window };
         }
 
 
@@ -193,7 +197,7 @@ namespace Gardavex.Project
                 }
             }
 
-            foreach (XmlNode node in environments.ChildNodes)
+            foreach (XmlNode node in environments.SelectNodes("*"))
             {
                 if (node.Attributes["IsEnable"] == null)
                 {

@@ -69,12 +69,14 @@ namespace Gardavex.Project
 
         /// <summary>
         /// The chained constructor has already raised Initialized and built groups from the
-        /// settings files, so this builds a second set of rows and replaces the groups array with
-        /// one sized by the passed arrays.
+        /// settings files, so this removes them and their rows, then builds rows and groups from
+        /// the passed arrays.
         /// </summary>
         public MpTool1_8Window(Gardavex.Project.MpTool.FlowSettingFile[] flow_setting_files, MpFlowSettingDialog[] open_setting_windows)
             : this()
         {
+            main_grid.Children.Clear();
+            main_grid.RowDefinitions.Clear();
             flow_setting_file = flow_setting_files;
             // open_setting_windows must be at least as long as flow_setting_files, or indexing it
             // throws.
@@ -90,11 +92,16 @@ namespace Gardavex.Project
                 main_grid.Children.Add(groups[i]);
                 Grid.SetRow(groups[i], i);
             }
+
+            if (auto_start_requested && groups.Length > 0)
+            {
+                ConsoleCallFirstGroupStart();
+            }
         }
 
         /// <summary>
-        /// Stopping the timer here only happens when the window is finalized; until then it keeps
-        /// firing on a pool thread.
+        /// Window_Closing stops the timer when the window closes; this covers a window that was
+        /// never closed.
         /// </summary>
         ~MpTool1_8Window()
         {
@@ -222,6 +229,10 @@ namespace Gardavex.Project
                     // Cancelling keeps the window open while any run is active; the flag comes
                     // from the shared binding data used by every group.
                     e.Cancel = true;
+                }
+                else if (timer != null)
+                {
+                    timer.Stop();
                 }
             }
             catch (Exception)

@@ -30,10 +30,11 @@ namespace Gardavex.UI.View
         private Window window = null;
         private StartUpPage start_up_page;
         /// <summary>
-        /// Set before the splash thread starts and cleared by its ContentRendered handler;
-        /// OnStartup spins on it, so the splash is on screen before any tool is chosen.
+        /// Set before the splash thread starts and cleared by its ContentRendered handler, or by
+        /// its catch when the splash fails; OnStartup spins on it, so the splash is on screen
+        /// before any tool is chosen.
         /// </summary>
-        private bool isWatingStartPageCreating = false;
+        private volatile bool isWatingStartPageCreating = false;
         private Thread StartPageThread = null;
 
         private XmlDocument xdoc;
@@ -87,8 +88,7 @@ namespace Gardavex.UI.View
                 checkPathFormat(current_path);
                 LoadEntranceDescription();
                 OpenStartPageWindow();
-                // Polls every 100 ms until the splash has rendered; if it never renders, startup
-                // waits forever.
+                // Polls every 100 ms until the splash has rendered or failed.
                 while (isWatingStartPageCreating) { Thread.Sleep(100); }
                 ConsoleArgument cmd_args = ConsoleArgument.CreateConsoleObject(Environment.GetCommandLineArgs().Skip(1).ToArray());
                 System.Diagnostics.FileVersionInfo version_info = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -417,7 +417,8 @@ namespace Gardavex.UI.View
             }
             catch
             {
-                start_up_page.Close();
+                isWatingStartPageCreating = false;
+                if (start_up_page != null) start_up_page.Close();
                 // A failure on the splash thread shuts down the main application dispatcher.
                 Current.Dispatcher.InvokeShutdown();
             }
