@@ -132,8 +132,8 @@ namespace Gardavex.Project.MpTool.ExtendMp
                     SetValue(BarCodeProperty, value);
                     NotifyPropertyChanged("BarCode");
 
-                    // A null value here throws NullReferenceException.
-                    if (value.Length == 12 && BarCodeKeyinFinished != null)
+                    // A null value clears the barcode without raising the event.
+                    if (value != null && value.Length == 12 && BarCodeKeyinFinished != null)
                         BarCodeKeyinFinished(this);
                 }
 

@@ -96,10 +96,11 @@ namespace Gardavex.Project.MpTool.ExtendMp
             // here.
             timers.Elapsed += (sss, eee) =>
                 {
+                    // Stopped first, so a run that re-arms the timer quickly keeps it armed.
+                    timers.Stop();
+
                     if (ui_binding_data.IsStressTest)
                         StartRunner();
-
-                    timers.Stop();
                 };
 
 
@@ -152,18 +153,24 @@ namespace Gardavex.Project.MpTool.ExtendMp
 
             // >
             // Basic Editor Setting
-            if (n_env.ChildNodes.Count < Envis.Length)
+            if (n_env.SelectNodes("*").Count < Envis.Length)
                 throw new Exception(string.Format("\"{0}\" has no enough environment.", flow_setting_file.last_load_flow_setting_path));
 
             // Duplicate element names among the first eight environments make Dictionary.Add
             // throw.
             for (int i = 0; i < Envis.Length; i++)
-                test_cell_map.Add(n_env.ChildNodes[i].Name, Envis[i]);
+                test_cell_map.Add(n_env.SelectNodes("*")[i].Name, Envis[i]);
 
-            // Every environment node is visited, not just the first eight; an environment with a
-            // ninth name not in the map makes the indexer throw.
-            foreach (XmlNode node in n_env.ChildNodes)
+            // Every environment element is visited, not just the first eight; one beyond them has
+            // no cell and is kept off, so the runner skips it.
+            foreach (XmlNode node in n_env.SelectNodes("*"))
             {
+                if (!test_cell_map.ContainsKey(node.Name))
+                {
+                    (node as XmlElement).SetAttribute("IsEnable", bool.FalseString);
+                    continue;
+                }
+
                 // If attribute IsEnable is not found then just added one.
                 // Ex. <DUT_1 IsEnable="true"></DUT_1>
                 if (node.Attributes["IsEnable"] == null)
@@ -189,17 +196,19 @@ namespace Gardavex.Project.MpTool.ExtendMp
             if (barcodes == null)
                 throw new Exception(string.Format("\"{0}\" is no BdAddressManager/BarCode node.", flow_setting_file.last_load_flow_setting_path));
 
-            foreach (XmlNode attr in barcodes.ChildNodes)
+            foreach (XmlNode attr in barcodes.SelectNodes("*"))
             {
                 string name = attr.Name;
+                if (!test_cell_map.ContainsKey(name))
+                    continue;
 
                 // Register change event then need to call UpdateSource();
                 Binding b_attr = new Binding("InnerText");
                 b_attr.Mode = BindingMode.TwoWay;
                 b_attr.Source = attr;
 
-                // Each barcode child element name must match an environment name, or the
-                // dictionary indexer throws KeyNotFoundException.
+                // Each barcode child element is named after the environment whose cell it feeds;
+                // one for an environment without a cell is skipped above.
                 test_cell_map[name].SetBinding(TestCell.BarCodeProperty, b_attr);
             }
         }

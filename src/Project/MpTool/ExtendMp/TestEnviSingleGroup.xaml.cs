@@ -108,13 +108,14 @@ namespace Gardavex.Project.MpTool.ExtendMp
             timers.Elapsed += (sss, eee) =>
             {
 
+                // Stopped first, so a run that re-arms the timer quickly keeps it armed.
+                timers.Stop();
                 // This handler runs on a thread-pool thread, not the UI thread, so StartRunner is
                 // called from there.
                 if (ui_binding_data.IsStressTest)
                 {
                     this.StartRunner();
                 }
-                timers.Stop();
             };
             // CreateEnviList builds a data entry for every mapped environment. Each cell below
             // then binds to its own entry by name.
@@ -159,21 +160,28 @@ namespace Gardavex.Project.MpTool.ExtendMp
         public void BindingXml()
         {
             var environment_node = this.flow_setting_file.environments;
-            // Fewer child nodes than eight cells would leave cells unmapped, so loading fails with
-            // the file path in the message. Extra nodes are allowed. Only the first eight get
-            // cells.
-            if (environment_node.ChildNodes.Count < Envis.Length)
+            // Fewer child elements than eight cells would leave cells unmapped, so loading fails
+            // with the file path in the message. Extra elements are allowed. Only the first eight
+            // get cells.
+            if (environment_node.SelectNodes("*").Count < Envis.Length)
             {
                 throw new Exception(String.Format("\"{0}\" has no enough environment.", this.flow_setting_file.last_load_flow_setting_path));
             }
             for (int i = 0; i < Envis.Length; i++)
             {
-                test_cell_map.Add(environment_node.ChildNodes[i].Name, Envis[i]);
+                test_cell_map.Add(environment_node.SelectNodes("*")[i].Name, Envis[i]);
             }
             // A missing IsEnable attribute is created as False, so the two-way binding always has
             // an attribute to write back to.
-            foreach (XmlNode node in environment_node.ChildNodes)
+            foreach (XmlNode node in environment_node.SelectNodes("*"))
             {
+                // An element beyond the first eight has no cell and is kept off, so the runner
+                // skips it.
+                if (!test_cell_map.ContainsKey(node.Name))
+                {
+                    (node as XmlElement).SetAttribute("IsEnable", bool.FalseString);
+                    continue;
+                }
                 if (node.Attributes["IsEnable"] == null)
                 {
                     (node as XmlElement).SetAttribute("IsEnable", bool.FalseString);
@@ -185,8 +193,6 @@ namespace Gardavex.Project.MpTool.ExtendMp
                     Source = xml_attribute,
                     Converter = new ObjectToBool(bool.TrueString, bool.FalseString)
                 };
-                // This loop covers every child node, not just the first eight. With more than
-                // eight nodes, test_cell_map[node.Name] throws KeyNotFoundException.
                 test_cell_map[node.Name].SetBinding(TestCell.EnviEnableProperty, binding);
             }
 
@@ -197,11 +203,12 @@ namespace Gardavex.Project.MpTool.ExtendMp
             {
                 throw new Exception(String.Format("\"{0}\" is no BdAddressManager/BarCode node.", this.flow_setting_file.last_load_flow_setting_path));
             }
-            // Each barcode child node must be named after an environment. An unknown name throws
-            // KeyNotFoundException. Edits in a cell write back into the node's text.
-            foreach (XmlNode node in bad_addr_node.ChildNodes)
+            // Each barcode child node is named after an environment; one for an environment
+            // without a cell is skipped. Edits in a cell write back into the node's text.
+            foreach (XmlNode node in bad_addr_node.SelectNodes("*"))
             {
                 var node_name = node.Name;
+                if (!test_cell_map.ContainsKey(node_name)) continue;
                 var binding = new Binding("InnerText")
                 {
                     Mode = System.Windows.Data.BindingMode.TwoWay,

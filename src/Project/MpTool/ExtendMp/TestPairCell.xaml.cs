@@ -47,8 +47,8 @@ namespace Gardavex.Project.MpTool.ExtendMp
                 NotifyPropertyChanged("BarCode");
 
                 // Reaching exactly 12 characters counts as a finished entry. Longer or shorter
-                // values never raise the event. Setting a null value throws here.
-                if (value.Length == 12 && BarCodeKeyinFinished != null)
+                // values, and null, never raise the event.
+                if (value != null && value.Length == 12 && BarCodeKeyinFinished != null)
                     BarCodeKeyinFinished(this);
             }
         }

@@ -102,8 +102,9 @@ namespace Gardavex.Project.MpTool.ExtendMp
             timers = new System.Timers.Timer();
             timers.AutoReset = false;
             // With AutoReset false this fires once per Start. IsStressTest is checked again on
-            // firing, so turning stress mode off during the interval stops the chain.
-            timers.Elapsed += (sss, eee) => { if(ui_binding_data.IsStressTest)StartRunner(); timers.Stop(); };
+            // firing, so turning stress mode off during the interval stops the chain. The stop
+            // comes first, so a run that re-arms the timer quickly keeps it armed.
+            timers.Elapsed += (sss, eee) => { timers.Stop(); if(ui_binding_data.IsStressTest)StartRunner(); };
 
             // individual Binding
             mp_flow_data.CreateEnviList(test_cell_map.Keys);
@@ -172,9 +173,10 @@ namespace Gardavex.Project.MpTool.ExtendMp
         {
             XmlNode envis = flow_setting_file.environments;
 
-            // At least four environment nodes are required. The first four, in document order, map
-            // by node name to Envi1 to Envi4; extra nodes get no cell.
-            if (envis.ChildNodes.Count < Envis.Length)
+            // At least four environment elements are required. The first four, in document order,
+            // map by element name to Envi1 to Envi4; extra elements get no cell. Comments are
+            // skipped.
+            if (envis.SelectNodes("*").Count < Envis.Length)
             {
                 throw new System.Exception(String.Format("\"{0}\" has no enough environment.", flow_setting_file.last_load_flow_setting_path));
             }
@@ -182,12 +184,17 @@ namespace Gardavex.Project.MpTool.ExtendMp
             {
                 // Add throws on a duplicate node name, and a second BindingXml call on the same
                 // control would also throw.
-                test_cell_map.Add(envis.ChildNodes[i].Name, Envis[i]);
+                test_cell_map.Add(envis.SelectNodes("*")[i].Name, Envis[i]);
             }
-            // This loop covers all child nodes. With more than four, test_cell_map[e.Name] throws
-            // for the extras, so exactly four are expected in practice.
-            foreach (XmlNode e in envis.ChildNodes)
+            // This loop covers all child elements. Those beyond four have no cell and are kept
+            // off, so the runner skips them.
+            foreach (XmlNode e in envis.SelectNodes("*"))
             {
+                if (!test_cell_map.ContainsKey(e.Name))
+                {
+                    (e as XmlElement).SetAttribute("IsEnable", bool.FalseString);
+                    continue;
+                }
                 // A missing IsEnable is written back into the XML as False, so an unlisted
                 // environment starts disabled and the saved file gains the attribute.
                 if (e.Attributes["IsEnable"] == null)
@@ -209,11 +216,13 @@ namespace Gardavex.Project.MpTool.ExtendMp
             {
                 throw new System.Exception(String.Format("\"{0}\" is no BdAddressManager/BarCode node.", flow_setting_file.last_load_flow_setting_path));
             }
-            // Each child of BdAddressManager/BarCode must be named like an environment node, or
-            // the lookup throws; barcode text is edited straight into InnerText.
-            foreach (XmlNode e in fw_pool_id_node.ChildNodes)
+            // Each child of BdAddressManager/BarCode is named like an environment node; one for an
+            // environment without a cell is skipped. Barcode text is edited straight into
+            // InnerText.
+            foreach (XmlNode e in fw_pool_id_node.SelectNodes("*"))
             {
                 String node_name = e.Name;
+                if (!test_cell_map.ContainsKey(node_name)) continue;
                 Binding bind = new Binding("InnerText");
                 bind.Mode = BindingMode.TwoWay;
                 bind.Source = e;

@@ -104,10 +104,11 @@ namespace Gardavex.Project.MpTool.ExtendMp
             this.timers.AutoReset = false;
             this.timers.Elapsed += (sss, eee) => 
             {
+                // Stopped first, so a run that re-arms the timer quickly keeps it armed.
+                this.timers.Stop();
                 // The stress-test flag is checked again when the timer expires, so turning it off
                 // during the wait cancels the restart.
                 if(this.ui_binding_data.IsStressTest == true) this.StartRunner();
-                this.timers.Stop();
             };
 
             // The flow data gets one entry per key in test_cell_map, so datas[pair.Key] below
@@ -178,21 +179,26 @@ namespace Gardavex.Project.MpTool.ExtendMp
 
         }
         /// <summary>
-        /// The first four child nodes of environments map by position to Envi1..Envi4, keyed by
-        /// node name. Fewer than four nodes throws. A duplicate name among the first four makes
-        /// Dictionary.Add throw. A fifth or later node has no cell, so indexing test_cell_map by
-        /// its name throws.
+        /// The first four child elements of environments map by position to Envi1..Envi4, keyed by
+        /// element name. Fewer than four elements throws. A duplicate name among the first four
+        /// makes Dictionary.Add throw. A fifth or later element has no cell and is kept off, so the
+        /// runner skips it.
         /// </summary>
         public void BindingXml()
         {
             XmlNode node_parents = this.flow_setting_file.environments;
-            if (node_parents.ChildNodes.Count < this.Envis.Length) throw new Exception(string.Format("\"{0}\" has no enough environment.", this.flow_setting_file.last_load_flow_setting_path));
+            if (node_parents.SelectNodes("*").Count < this.Envis.Length) throw new Exception(string.Format("\"{0}\" has no enough environment.", this.flow_setting_file.last_load_flow_setting_path));
             for (int i = 0; i < this.Envis.Length; i++)
             {
-                this.test_cell_map.Add(node_parents.ChildNodes[i].Name, Envis[i]);
+                this.test_cell_map.Add(node_parents.SelectNodes("*")[i].Name, Envis[i]);
             }
-            foreach (XmlNode node in node_parents.ChildNodes)
+            foreach (XmlNode node in node_parents.SelectNodes("*"))
             {
+                if (!this.test_cell_map.ContainsKey(node.Name))
+                {
+                    (node as XmlElement).SetAttribute("IsEnable", bool.FalseString);
+                    continue;
+                }
                 // A missing IsEnable attribute is created as False, so the two-way binding always
                 // has an attribute to write back into the XML.
                 if (node.Attributes["IsEnable"] == null)
@@ -209,11 +215,12 @@ namespace Gardavex.Project.MpTool.ExtendMp
             show_xml_fw_info();
             XmlNode node_BdAddressManager = this.flow_setting_file.managers.SelectSingleNode("BdAddressManager/BarCode");
             if (node_BdAddressManager == null) throw new Exception(string.Format("\"{0}\" is no BdAddressManager/BarCode node.", this.flow_setting_file.last_load_flow_setting_path));
-            // Each BarCode child must be named after one of the mapped environments; any other
-            // name throws KeyNotFoundException.
-            foreach (XmlNode node in node_BdAddressManager.ChildNodes)
+            // Each BarCode child is named after an environment; one for an environment without a
+            // cell is skipped.
+            foreach (XmlNode node in node_BdAddressManager.SelectNodes("*"))
             {
                 string envi_str = node.Name;
+                if (!this.test_cell_map.ContainsKey(envi_str)) continue;
                 Binding binding = new Binding("InnerText");
                 binding.Mode = BindingMode.TwoWay;
                 binding.Source = node;
@@ -526,8 +533,9 @@ namespace Gardavex.Project.MpTool.ExtendMp
         }
         private bool get_barcode_mode_auto_start()
         {
-            // "yes" in any letter case turns auto-start on. A missing BarCodeMode_AutoStart node
-            // means off.
+            // "yes" in any letter case turns auto-start on. A missing BdAddressManager or
+            // BarCodeMode_AutoStart node means off.
+            if (this.flow_setting_file.managers.SelectNodes("BdAddressManager")[0] == null) return false;
             if (this.flow_setting_file.managers.SelectNodes("BdAddressManager")[0].SelectNodes("BarCodeMode_AutoStart")[0] == null) return false;
             return this.flow_setting_file.managers.SelectNodes("BdAddressManager")[0].SelectNodes("BarCodeMode_AutoStart")[0].InnerText.ToLower() == "yes";
         }

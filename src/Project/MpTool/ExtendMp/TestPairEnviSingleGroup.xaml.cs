@@ -124,12 +124,12 @@ namespace Gardavex.Project.MpTool.ExtendMp
             timers.AutoReset = false;
             timers.Elapsed += delegate(object sss, ElapsedEventArgs eee)
             {
+                // Stop is called before StartRunner, so a Start issued by a very fast run is not
+                // cancelled.
+                timers.Stop();
+
                 if (ui_binding_data.IsStressTest)
                     StartRunner();
-
-                // Stop is called after StartRunner, so a Start issued by a very fast run that
-                // finishes before this line could be cancelled.
-                timers.Stop();
 
             };
 
@@ -214,25 +214,31 @@ namespace Gardavex.Project.MpTool.ExtendMp
         }
 
         /// <summary>
-        /// The XML needs at least as many environment nodes as there are cells; extra nodes beyond
-        /// four are not mapped. It also needs a BdAddressManager/BarCode node whose child names all
-        /// match environment names, or the indexer throws KeyNotFoundException.
+        /// The XML needs at least as many environment elements as there are cells; extra elements
+        /// beyond four are not mapped and are kept off. It also needs a BdAddressManager/BarCode
+        /// node; a child of it for an environment without a cell is skipped.
         /// </summary>
         public void BindingXml()
         {
             XmlNode enviroment = flow_setting_file.environments;
 
             // folow xml setting order, EnviCell1 Visible
-            if (enviroment.ChildNodes.Count < Envis.Length)
+            if (enviroment.SelectNodes("*").Count < Envis.Length)
                 throw new Exception(string.Format("\"{0}\" has no enough environment.", flow_setting_file.last_load_flow_setting_path));
 
             for(int i = 0; i < Envis.Length; i++)
-                test_cell_map.Add(enviroment.ChildNodes[i].Name, Envis[i]);
+                test_cell_map.Add(enviroment.SelectNodes("*")[i].Name, Envis[i]);
 
-            // This loops over every environment node, so a fifth or later node would throw
-            // KeyNotFoundException on the map lookup below.
-            foreach (XmlNode node in enviroment.ChildNodes)
+            // This loops over every environment element; a fifth or later one has no cell and is
+            // kept off, so the runner skips it.
+            foreach (XmlNode node in enviroment.SelectNodes("*"))
             {
+                if (!test_cell_map.ContainsKey(node.Name))
+                {
+                    (node as XmlElement).SetAttribute("IsEnable", bool.FalseString);
+                    continue;
+                }
+
                 // A missing IsEnable attribute is written as False into the in-memory XML, so that
                 // environment starts disabled. StartRunner then saves it to the file.
                 if (node.Attributes["IsEnable"] == null)
@@ -256,9 +262,11 @@ namespace Gardavex.Project.MpTool.ExtendMp
             if (barcode == null)
                 throw new Exception(string.Format("\"{0}\" is no BdAddressManager/BarCode node.", flow_setting_file.last_load_flow_setting_path));
 
-            foreach (XmlNode node in barcode.ChildNodes)
+            foreach (XmlNode node in barcode.SelectNodes("*"))
             {
                 string name = node.Name;
+                if (!test_cell_map.ContainsKey(name))
+                    continue;
 
                 Binding bd_bar_code = new Binding("InnerText");
                 // Barcode text typed in a cell is written straight into the node's InnerText, and
@@ -552,11 +560,13 @@ namespace Gardavex.Project.MpTool.ExtendMp
             
         }
         /// <summary>
-        /// This throws if BdAddressManager itself is missing, and returns false only when the
-        /// BarCodeMode_AutoStart child is missing.
+        /// Like get_barcode_mode_statas, this returns false when BdAddressManager is missing, and
+        /// also when the BarCodeMode_AutoStart child is missing.
         /// </summary>
         private bool get_barcode_mode_auto_start()
         {
+            if (flow_setting_file.managers.SelectNodes("BdAddressManager")[0] == null)
+                return false;
             if (flow_setting_file.managers.SelectNodes("BdAddressManager")[0].SelectNodes("BarCodeMode_AutoStart")[0] == null)
                 return false;
 

@@ -89,6 +89,8 @@ namespace Gardavex.Project.MpTool.ExtendMp
             this.timers.AutoReset = false;
             this.timers.Elapsed += (sss, eee) =>
             {
+                // Stopped first, so a run that re-arms the timer quickly keeps it armed.
+                this.timers.Stop();
                 // Checked again when the timer fires, so turning stress test off during the wait
                 // stops the next run.
                 if (ui_binding_data.IsStressTest == true)
@@ -96,7 +98,6 @@ namespace Gardavex.Project.MpTool.ExtendMp
                     // Runs on a thread-pool thread, not the UI thread.
                     StartRunner();
                 }
-                this.timers.Stop();
             };
 
             // Must run before the loop below, which indexes datas by the same keys.
@@ -137,7 +138,7 @@ namespace Gardavex.Project.MpTool.ExtendMp
             XmlNode node_environment = flow_setting_file.environments;
 
             //if files have more tlot cell than needed , select front ten cell ;
-            if (node_environment.ChildNodes.Count < Envis.Length)
+            if (node_environment.SelectNodes("*").Count < Envis.Length)
             {
                 throw new Exception(String.Format("\"{0}\" has no enough environment." , flow_setting_file.last_load_flow_setting_path));
             }
@@ -145,12 +146,13 @@ namespace Gardavex.Project.MpTool.ExtendMp
             this.test_cell_map.Clear();
             //Bing MP Test Item
 			for( int i = 0 ; i < Envis.Length ; i++ ){
-				test_cell_map.Add( node_environment.ChildNodes[i].Name , Envis[i] );
+				test_cell_map.Add( node_environment.SelectNodes("*")[i].Name , Envis[i] );
 			}
 
-			// Goes through all child nodes, so an eleventh node with no cell in the map makes the
-			// indexer throw.
-			foreach (XmlNode xmlnode_envi in node_environment.ChildNodes) {
+			// Goes through all child elements; an eleventh one has no cell in the map and is kept
+			// off, so the runner skips it.
+			foreach (XmlNode xmlnode_envi in node_environment.SelectNodes("*")) {
+                if (!test_cell_map.ContainsKey(xmlnode_envi.Name)) { (xmlnode_envi as XmlElement).SetAttribute("IsEnable", bool.FalseString); continue; }
                 // A missing IsEnable attribute is created as False, so the two-way binding always
                 // has a source.
                 if (xmlnode_envi.Attributes["IsEnable"] == null) { (xmlnode_envi as XmlElement).SetAttribute("IsEnable", bool.FalseString); }
@@ -170,13 +172,15 @@ namespace Gardavex.Project.MpTool.ExtendMp
             {
                 throw new Exception(String.Format("\"{0}\" is no BdAddressManager/BarCode node." , flow_setting_file.last_load_flow_setting_path));
             }
-            foreach (XmlNode node in node_bdaddr_manager_barcode.ChildNodes)
+            foreach (XmlNode node in node_bdaddr_manager_barcode.SelectNodes("*"))
             {
                 string node_name = node.Name;
+                // Each barcode child is named after a station; one for a station without a cell
+                // is skipped.
+                if (!test_cell_map.ContainsKey(node_name)) { continue; }
                 Binding binding_barcode = new Binding("InnerText");
                 binding_barcode.Mode = BindingMode.TwoWay;
                 binding_barcode.Source = node;
-                // Each barcode child name must match a station name, or the lookup throws.
                 test_cell_map[node_name].SetBinding(TestCell.BarCodeProperty, binding_barcode);
             }
         }
