@@ -942,10 +942,13 @@ namespace Gardavex.Project.FotaTool {
                     throw new Exception("Connect fail.");
                 }
                 string fw_version = "";
-                // The version is shown only when the query reports success; otherwise this still
-                // counts as a success below.
+                // The version is shown only when the query reports success; otherwise the query
+                // fails.
                 if (_Controller.BtApiManager.Inst.getHandleById(id).queryFwVersion(ref fw_version)) {
                     MessageBox.Show("FW Version: " + fw_version, "FW Info", MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+                else {
+                    throw new Exception("Query FW version fail.");
                 }
 
                 _Controller.BtApiManager.Inst.getHandleById(id).DisconnectDeviceByDongle();

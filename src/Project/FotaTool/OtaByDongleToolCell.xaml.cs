@@ -1028,9 +1028,8 @@ namespace Gardavex.Project.FotaTool
             btnRepeatInquiry.IsEnabled = true;
         }
         /// <summary>
-        /// The save path comes in as the thread start parameter. The return value of
-        /// ConnectDeviceByDongle is not checked here, so a failed connect still goes on to the
-        /// backup.
+        /// The save path comes in as the thread start parameter. A failed connect ends the backup
+        /// as a failure, so the dongle's own keys are never saved as the device's.
         /// </summary>
         private void BackupNvr(object param)
         {
@@ -1046,7 +1045,10 @@ namespace Gardavex.Project.FotaTool
                     true, "h4", UartComportSetting.Handshake.DISABLE);
                 BtApiManager.Inst.getHandleById(this.id).registerCallback(8, this.CreateObserverFuncInstence(this.id));
 
-                BtApiManager.Inst.getHandleById(this.id).ConnectDeviceByDongle(bda);
+                if (BtApiManager.Inst.getHandleById(this.id).ConnectDeviceByDongle(bda) != 0)
+                {
+                    throw new Exception("Connect fail.");
+                }
                 try
                 {
                     BtApiManager.Inst.getHandleById(id).dspRealtimeSuspend();
