@@ -468,7 +468,7 @@ namespace Gardavex.Project.FotaTool
         }
         /// <summary>
         /// Runs on a worker thread. UI changes go through updateButtonBackground and WriteMessage.
-        /// The click handler has already set IsUpdateRunning, so no second operation starts meanwhile.
+        /// The click handler has already set IsUpdateRunning, so no second operation starts.
         /// </summary>
         public void UpdateNvr()
         {
