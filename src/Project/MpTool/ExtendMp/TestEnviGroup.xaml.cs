@@ -150,20 +150,22 @@ namespace Gardavex.Project.MpTool.ExtendMp
         public void BindingXml()
         {
             XmlNode n_env = flow_setting_file.environments;
+            // Child elements only, so a comment among them is skipped.
+            XmlNodeList envi_elements = n_env.SelectNodes("*");
 
             // >
             // Basic Editor Setting
-            if (n_env.SelectNodes("*").Count < Envis.Length)
+            if (envi_elements.Count < Envis.Length)
                 throw new Exception(string.Format("\"{0}\" has no enough environment.", flow_setting_file.last_load_flow_setting_path));
 
             // Duplicate element names among the first eight environments make Dictionary.Add
             // throw.
             for (int i = 0; i < Envis.Length; i++)
-                test_cell_map.Add(n_env.SelectNodes("*")[i].Name, Envis[i]);
+                test_cell_map.Add(envi_elements[i].Name, Envis[i]);
 
             // Every environment element is visited, not just the first eight; one beyond them has
             // no cell and is kept off, so the runner skips it.
-            foreach (XmlNode node in n_env.SelectNodes("*"))
+            foreach (XmlNode node in envi_elements)
             {
                 if (!test_cell_map.ContainsKey(node.Name))
                 {

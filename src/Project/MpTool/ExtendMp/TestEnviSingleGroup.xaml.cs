@@ -160,20 +160,22 @@ namespace Gardavex.Project.MpTool.ExtendMp
         public void BindingXml()
         {
             var environment_node = this.flow_setting_file.environments;
+            // Child elements only, so a comment among them is skipped.
+            XmlNodeList envi_elements = environment_node.SelectNodes("*");
             // Fewer child elements than eight cells would leave cells unmapped, so loading fails
             // with the file path in the message. Extra elements are allowed. Only the first eight
             // get cells.
-            if (environment_node.SelectNodes("*").Count < Envis.Length)
+            if (envi_elements.Count < Envis.Length)
             {
                 throw new Exception(String.Format("\"{0}\" has no enough environment.", this.flow_setting_file.last_load_flow_setting_path));
             }
             for (int i = 0; i < Envis.Length; i++)
             {
-                test_cell_map.Add(environment_node.SelectNodes("*")[i].Name, Envis[i]);
+                test_cell_map.Add(envi_elements[i].Name, Envis[i]);
             }
             // A missing IsEnable attribute is created as False, so the two-way binding always has
             // an attribute to write back to.
-            foreach (XmlNode node in environment_node.SelectNodes("*"))
+            foreach (XmlNode node in envi_elements)
             {
                 // An element beyond the first eight has no cell and is kept off, so the runner
                 // skips it.

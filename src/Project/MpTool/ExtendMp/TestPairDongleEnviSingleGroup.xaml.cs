@@ -172,11 +172,12 @@ namespace Gardavex.Project.MpTool.ExtendMp
         public void BindingXml()
         {
             XmlNode envis = flow_setting_file.environments;
+            // Child elements only, so a comment among them is skipped.
+            XmlNodeList envi_elements = envis.SelectNodes("*");
 
             // At least four environment elements are required. The first four, in document order,
-            // map by element name to Envi1 to Envi4; extra elements get no cell. Comments are
-            // skipped.
-            if (envis.SelectNodes("*").Count < Envis.Length)
+            // map by element name to Envi1 to Envi4; extra elements get no cell.
+            if (envi_elements.Count < Envis.Length)
             {
                 throw new System.Exception(String.Format("\"{0}\" has no enough environment.", flow_setting_file.last_load_flow_setting_path));
             }
@@ -184,11 +185,11 @@ namespace Gardavex.Project.MpTool.ExtendMp
             {
                 // Add throws on a duplicate node name, and a second BindingXml call on the same
                 // control would also throw.
-                test_cell_map.Add(envis.SelectNodes("*")[i].Name, Envis[i]);
+                test_cell_map.Add(envi_elements[i].Name, Envis[i]);
             }
             // This loop covers all child elements. Those beyond four have no cell and are kept
             // off, so the runner skips them.
-            foreach (XmlNode e in envis.SelectNodes("*"))
+            foreach (XmlNode e in envi_elements)
             {
                 if (!test_cell_map.ContainsKey(e.Name))
                 {

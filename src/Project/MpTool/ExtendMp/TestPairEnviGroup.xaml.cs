@@ -187,12 +187,14 @@ namespace Gardavex.Project.MpTool.ExtendMp
         public void BindingXml()
         {
             XmlNode node_parents = this.flow_setting_file.environments;
-            if (node_parents.SelectNodes("*").Count < this.Envis.Length) throw new Exception(string.Format("\"{0}\" has no enough environment.", this.flow_setting_file.last_load_flow_setting_path));
+            // Child elements only, so a comment among them is skipped.
+            XmlNodeList envi_elements = node_parents.SelectNodes("*");
+            if (envi_elements.Count < this.Envis.Length) throw new Exception(string.Format("\"{0}\" has no enough environment.", this.flow_setting_file.last_load_flow_setting_path));
             for (int i = 0; i < this.Envis.Length; i++)
             {
-                this.test_cell_map.Add(node_parents.SelectNodes("*")[i].Name, Envis[i]);
+                this.test_cell_map.Add(envi_elements[i].Name, Envis[i]);
             }
-            foreach (XmlNode node in node_parents.SelectNodes("*"))
+            foreach (XmlNode node in envi_elements)
             {
                 if (!this.test_cell_map.ContainsKey(node.Name))
                 {

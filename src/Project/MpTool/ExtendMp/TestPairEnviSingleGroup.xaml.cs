@@ -221,17 +221,19 @@ namespace Gardavex.Project.MpTool.ExtendMp
         public void BindingXml()
         {
             XmlNode enviroment = flow_setting_file.environments;
+            // Child elements only, so a comment among them is skipped.
+            XmlNodeList envi_elements = enviroment.SelectNodes("*");
 
             // folow xml setting order, EnviCell1 Visible
-            if (enviroment.SelectNodes("*").Count < Envis.Length)
+            if (envi_elements.Count < Envis.Length)
                 throw new Exception(string.Format("\"{0}\" has no enough environment.", flow_setting_file.last_load_flow_setting_path));
 
             for(int i = 0; i < Envis.Length; i++)
-                test_cell_map.Add(enviroment.SelectNodes("*")[i].Name, Envis[i]);
+                test_cell_map.Add(envi_elements[i].Name, Envis[i]);
 
             // This loops over every environment element; a fifth or later one has no cell and is
             // kept off, so the runner skips it.
-            foreach (XmlNode node in enviroment.SelectNodes("*"))
+            foreach (XmlNode node in envi_elements)
             {
                 if (!test_cell_map.ContainsKey(node.Name))
                 {

@@ -136,9 +136,11 @@ namespace Gardavex.Project.MpTool.ExtendMp
         public void BindingXml()
         {
             XmlNode node_environment = flow_setting_file.environments;
+            // Child elements only, so a comment among them is skipped.
+            XmlNodeList envi_elements = node_environment.SelectNodes("*");
 
             //if files have more tlot cell than needed , select front ten cell ;
-            if (node_environment.SelectNodes("*").Count < Envis.Length)
+            if (envi_elements.Count < Envis.Length)
             {
                 throw new Exception(String.Format("\"{0}\" has no enough environment." , flow_setting_file.last_load_flow_setting_path));
             }
@@ -146,12 +148,12 @@ namespace Gardavex.Project.MpTool.ExtendMp
             this.test_cell_map.Clear();
             //Bing MP Test Item
 			for( int i = 0 ; i < Envis.Length ; i++ ){
-				test_cell_map.Add( node_environment.SelectNodes("*")[i].Name , Envis[i] );
+				test_cell_map.Add( envi_elements[i].Name , Envis[i] );
 			}
 
 			// Goes through all child elements; an eleventh one has no cell in the map and is kept
 			// off, so the runner skips it.
-			foreach (XmlNode xmlnode_envi in node_environment.SelectNodes("*")) {
+			foreach (XmlNode xmlnode_envi in envi_elements) {
                 if (!test_cell_map.ContainsKey(xmlnode_envi.Name)) { (xmlnode_envi as XmlElement).SetAttribute("IsEnable", bool.FalseString); continue; }
                 // A missing IsEnable attribute is created as False, so the two-way binding always
                 // has a source.
